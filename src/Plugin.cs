@@ -171,7 +171,7 @@ public class Plugin : BaseUnityPlugin
 
     static IEnumerable<CodeInstruction> SeePast(IEnumerable<CodeInstruction> code, string feature, params System.Type[] raycast)
     {
-        var at = new CodeMatcher(code).MatchForward(false, new(OpCodes.Call, AccessTools.Method(typeof(Physics), nameof(Physics.Raycast), raycast)));
+        var at = new CodeMatcher(code).MatchForward(false, new CodeMatch(OpCodes.Call, AccessTools.Method(typeof(Physics), nameof(Physics.Raycast), raycast)));
         if (at.IsInvalid) return Unchanged(at, feature);
         // Only the first matching Raycast call is swapped. RaycastPast takes the same parameter
         // types, so the arguments already on the stack still fit.

@@ -16,7 +16,7 @@ namespace CompanyGhosts;
 [HarmonyPatch]
 public class Plugin : BaseUnityPlugin
 {
-    internal static new ManualLogSource Log;
+    internal static ManualLogSource Log;
     internal static ConfigEntry<float> ReturnDelay;
     internal static ConfigEntry<bool> CountAsDead;
     internal static ConfigEntry<bool> LeftBehind;
